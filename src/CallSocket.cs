@@ -2,10 +2,11 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json;
-using SocketIOClient;
-using SocketIOClient.Transport;
 
 namespace Cylario.CallPop;
+
+using SocketIOClient;
+using SocketIOClient.Transport;
 
 /// <summary>
 /// CRM의 /crm 통로에 붙어 전화 알림을 받는다.
@@ -63,7 +64,7 @@ public sealed class CallSocket : IAsyncDisposable
             try
             {
                 // "Connecting" is only raised at the start or after a live connection ended, so
-                // repeated failures keep showing Unreachable or AuthFailed rather than flickering
+                // repeated failures keep showing Unreachable or LoginRequired rather than flickering
                 // back to Connecting.
                 if (_last is null or LinkState.Connected)
                     Report(LinkState.Connecting, "");
@@ -88,7 +89,7 @@ public sealed class CallSocket : IAsyncDisposable
                     if (!login.Ok)
                     {
                         Report(login.Outcome == LoginOutcome.Unreachable
-                            ? LinkState.Unreachable : LinkState.AuthFailed,
+                            ? LinkState.Unreachable : LinkState.LoginRequired,
                                login.Message);
                         await Task.Delay(backoff, ct);
                         backoff = Next(backoff);
