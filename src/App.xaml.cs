@@ -528,7 +528,8 @@ public partial class App : Application
         }
 
         var client = new CylarioClient(_settings.ServerUrl!, _settings.CertThumbprint);
-        // The first certificate thumbprint seen is saved so later connections pin to it.
+        // A thumbprint learned here is saved so later connections pin to it. Nothing asks the user
+        // here, so a certificate not pinned yet is refused until the login window confirms it.
         client.PinLearned += t =>
         {
             _settings.CertThumbprint = t;

@@ -125,7 +125,8 @@ public sealed class CallSocket : IAsyncDisposable
                     catch (Exception e) { Log.Warn("통화 알림 해석 실패: " + e.Message); }
                 });
 
-                await client.ConnectAsync(ct);
+                try { await client.ConnectAsync(ct); }
+                catch { try { client.Dispose(); } catch { } throw; }
                 // _io is set only after ConnectAsync succeeds, so IsConnected stays false during
                 // the handshake and StopAsync has nothing to dispose until then.
                 _io = client;

@@ -17,9 +17,11 @@ public sealed class CylarioClient
     public string BaseUrl { get; }
 
     ///< Thumbprint of the server certificate accepted despite policy errors;
-    ///< learned on first use and then required.
+    ///< learned on first use once the user confirms it, and then required.
     public string? PinnedThumbprint { get; private set; }
     public event Action<string>? PinLearned;
+    ///< Asks the user whether a certificate seen for the first time may be trusted; unset, none is.
+    public Func<string, bool>? ConfirmPin { get; set; }
 
     public CylarioClient(string baseUrl, string? pinnedThumbprint)
     {
@@ -45,7 +47,8 @@ public sealed class CylarioClient
         if (!string.IsNullOrEmpty(PinnedThumbprint))
             return string.Equals(PinnedThumbprint, thumbprint, StringComparison.OrdinalIgnoreCase);
 
-        PinnedThumbprint = thumbprint;  ///< trust on first use — recorded, never silent
+        if (ConfirmPin?.Invoke(thumbprint) != true) return false;
+        PinnedThumbprint = thumbprint;  ///< trust on first use, as confirmed — recorded, never silent
         PinLearned?.Invoke(thumbprint);
         return true;
     }
@@ -204,6 +207,7 @@ public sealed class CylarioClient
             var body = await res.Content.ReadAsStringAsync(ct);
             return JsonDocument.Parse(body);
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch { return null; }
     }
 }

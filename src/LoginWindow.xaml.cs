@@ -31,7 +31,7 @@ public partial class LoginWindow : Window
 
     private void Pw_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter) Connect_Click(sender, new RoutedEventArgs());
+        if (e.Key == Key.Enter && ConnectBtn.IsEnabled) Connect_Click(sender, new RoutedEventArgs());
     }
 
     private async void Connect_Click(object sender, RoutedEventArgs e)
@@ -53,7 +53,7 @@ public partial class LoginWindow : Window
         MsgText.Foreground = Brushes.Gray;
         MsgText.Text = "연결 중…";
 
-        // 사내망 인증서(IP 주소 접속)는 첫 연결을 위해 검증을 열어 두고, 받아들인 지문을 기억시킨다.
+        // 사내망 인증서(IP 주소 접속)는 첫 연결 때 지문을 보여 주고, 사용자가 받아들인 지문을 기억시킨다.
         // 이미 지문을 알고 있는 주소에서는 그 지문으로 고정한다.
         var pin = string.IsNullOrEmpty(Settings.CertThumbprint) ||
                   !string.Equals(url, Settings.ServerUrl, StringComparison.OrdinalIgnoreCase)
@@ -61,6 +61,9 @@ public partial class LoginWindow : Window
             : Settings.CertThumbprint;
         var client = new CylarioClient(url, pin);
         client.PinLearned += t => Settings.CertThumbprint = t;
+        client.ConfirmPin = t => Dispatcher.Invoke(() => MessageBox.Show(
+            $"서버 인증서를 확인할 수 없습니다.\n지문: {t}\n\n관리자에게 받은 지문과 같을 때만 '예'를 누르세요.",
+            "서버 인증서 확인", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes);
 
         var result = await client.LoginAsync(id, pw);
 

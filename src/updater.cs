@@ -131,9 +131,11 @@ public static class Updater
         var exe = Path.Combine(here, "Cylario.CallPop.exe");
         var cmd = Path.Combine(Path.GetTempPath(), "CylarioCallPop_update.cmd");
         // The script waits until no Cylario.CallPop.exe process remains, since the running files
-        // are locked, then copies, restarts and deletes itself.
+        // are locked, then copies, restarts and deletes itself. cmd reads the script in the console
+        // code page, so chcp 65001 lets it read the UTF-8 paths below as they are written.
         File.WriteAllText(cmd, $"""
 @echo off
+chcp 65001 >nul
 rem 앱이 완전히 내려갈 때까지 기다린다(파일 잠금 해제)
 :wait
 tasklist /FI "IMAGENAME eq Cylario.CallPop.exe" | find /I "Cylario.CallPop.exe" >nul

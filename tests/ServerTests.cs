@@ -36,6 +36,22 @@ public class ServerTests(StubServer server)
     }
 
     [Fact]
+    public async Task Login_trusts_a_self_signed_certificate_only_once_the_user_confirms_it()
+    {
+        using var office = new SelfSignedServer();
+        var asked = new CylarioClient(office.Url, null);
+        var refused = await asked.LoginAsync("kim", "kim-pass");
+        Assert.Equal(LoginOutcome.Unreachable, refused.Outcome);
+        Assert.Null(asked.PinnedThumbprint);
+
+        string? learned = null;
+        asked.ConfirmPin = t => t == office.Thumbprint;
+        asked.PinLearned += t => learned = t;
+        Assert.Equal(LoginOutcome.Success, (await asked.LoginAsync("kim", "kim-pass")).Outcome);
+        Assert.Equal(office.Thumbprint, learned);
+    }
+
+    [Fact]
     public async Task Socket_connects_and_brings_a_call_for_the_members_extension()
     {
         await using var socket = new CallSocket(await LoggedIn());
