@@ -345,7 +345,7 @@ public partial class App : Application
                 _engineAlerted = true;
                 try
                 {
-                    _tray.ShowNotification("담다 CRM — 녹취 확인 필요", st!.Summary!,
+                    _tray.ShowNotification("담다 CRM — 녹취 확인 필요", st!.Summary,
                         H.NotifyIcon.Core.NotificationIcon.None);
                 }
                 catch (System.Exception ex) { Log.Warn("녹취 알림 표시 실패: " + ex.Message); }

@@ -164,7 +164,7 @@ public sealed class CylarioClient
     }
 
     static bool IsServerTrouble(HttpStatusCode code) =>
-        (int)code >= 500 || code == HttpStatusCode.RequestTimeout || code == (HttpStatusCode)429;
+        (int)code >= 500 || code == HttpStatusCode.RequestTimeout || code == HttpStatusCode.TooManyRequests;
 
     internal static string Describe(Exception ex)
     {
